@@ -40,6 +40,11 @@ namespace VoiceMusicBoost.Tests
             return (recorder, recorder.StartRecording(new Microphone(microphoneRate, 1)), dsp);
         }
 
+        private static bool[] Switches(WebRtcAudioDsp dsp)
+        {
+            return new[] { dsp.AEC, dsp.AecHighPass, dsp.NoiseSuppression, dsp.HighPass, dsp.AGC, dsp.VAD, dsp.Bypass };
+        }
+
         [Fact]
         public void LoadBindsDefaultsAndAppliesThreePatches()
         {
@@ -75,8 +80,7 @@ namespace VoiceMusicBoost.Tests
         public void WebRtcProcessingIsBypassed()
         {
             var (_, _, dsp) = Record();
-            Assert.Equal(new[] { false, false, false, false, false, false, true },
-                new[] { dsp.AEC, dsp.AecHighPass, dsp.NoiseSuppression, dsp.HighPass, dsp.AGC, dsp.VAD, dsp.Bypass });
+            Assert.Equal(new[] { false, false, false, false, false, false, true }, Switches(dsp));
         }
 
         [Fact]
@@ -145,8 +149,7 @@ namespace VoiceMusicBoost.Tests
         {
             VoiceMusicBoostPlugin.CfgBypassDsp.Value = false;
             var (_, _, dsp) = Record();
-            Assert.Equal(new[] { true, true, true, true, true, true, false },
-                new[] { dsp.AEC, dsp.AecHighPass, dsp.NoiseSuppression, dsp.HighPass, dsp.AGC, dsp.VAD, dsp.Bypass });
+            Assert.Equal(new[] { true, true, true, true, true, true, false }, Switches(dsp));
         }
 
         [Fact]
