@@ -40,11 +40,11 @@ namespace BepInEx.Configuration
 {
     public sealed class ConfigFile
     {
-        private readonly string _path;
+        private readonly string[] _lines;
 
         public ConfigFile(string path)
         {
-            _path = path;
+            _lines = File.Exists(path) ? File.ReadAllLines(path) : new string[0];
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
@@ -58,9 +58,8 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription description)
         {
             var entry = new ConfigEntry<T> { Value = defaultValue };
-            if (!File.Exists(_path)) return entry;
             string current = null;
-            foreach (string raw in File.ReadAllLines(_path))
+            foreach (string raw in _lines)
             {
                 string line = raw.Trim();
                 int eq = line.IndexOf('=');
